@@ -1,0 +1,9 @@
+namespace AdaptiveImages.Core
+{
+    public class AdaptiveImagesException : Exception
+    {
+        public AdaptiveImagesException(string message) : base(message)
+        {
+        }
+    }
+}
