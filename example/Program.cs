@@ -36,12 +36,13 @@ app.MapGet("/adaptive-images/{provider}/{id}", async (string provider, string id
         return Results.Stream(cached, mimeType);
     }
 
-    if (provider != samples.Name || !File.Exists(samples.PathOf(id)))
+    var path = samples.PathOf(id);
+    if (provider != samples.Name || !File.Exists(path))
     {
         return Results.NotFound();
     }
 
-    using var image = Image.Load(samples.PathOf(id), out var format);
+    using var image = Image.Load(path, out var format);
     image.Mutate(x => x.Resize(width ?? 0, height ?? 0));
     var stream = new MemoryStream();
     await image.SaveAsync(stream, format);

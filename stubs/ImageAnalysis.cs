@@ -11,7 +11,6 @@ namespace Azure.AI.Vision.ImageAnalysis
     [Flags]
     public enum VisualFeatures
     {
-        None = 0,
         Caption = 1
     }
 
