@@ -31,6 +31,8 @@ namespace Azure.AI.Translation.Text
 
     public class TextTranslationClient
     {
+        private static readonly HashSet<string> KnownLanguages = CultureInfo.GetCultures(CultureTypes.NeutralCultures).Select(culture => culture.Name).ToHashSet();
+
         public TextTranslationClient(AzureKeyCredential credential, Uri endpoint, string region = "global", TextTranslationClientOptions? options = null)
         {
         }
@@ -40,8 +42,7 @@ namespace Azure.AI.Translation.Text
         /// </summary>
         public Task<Response<IReadOnlyList<TranslatedTextItem>>> TranslateAsync(TextTranslationTranslateOptions options)
         {
-            var known = CultureInfo.GetCultures(CultureTypes.NeutralCultures).Select(culture => culture.Name).ToHashSet();
-            var unknown = options.TargetLanguages.FirstOrDefault(language => !known.Contains(language));
+            var unknown = options.TargetLanguages.FirstOrDefault(language => !KnownLanguages.Contains(language));
             if (unknown != null)
             {
                 throw new RequestFailedException(400, $"The target language is not valid: {unknown}");
