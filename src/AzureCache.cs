@@ -195,12 +195,17 @@ namespace AdaptiveImages.Azure
             try
             {
                 var containerClient = await GetContainerClient(providerName, false);
+                // A missing container holds no variants, so there is nothing to delete.
+                if (!await containerClient.ExistsAsync())
+                {
+                    return;
+                }
 
                 int blobsDeleted = 0;
-                // The prefix repeats ComposeBlobName's ID cleanup and adds the underscore that
-                // precedes _w-, so every size, crop, quality and thumbnail variant of the ID is
-                // listed.
-                await foreach (var blob in containerClient.GetBlobsAsync(prefix: imageId.Trim().Replace("/", "_").Replace("\\", "_") + "_"))
+                // The prefix repeats ComposeBlobName's ID cleanup and adds the _w- that follows
+                // it, so every size, crop, quality and thumbnail variant of the ID is listed, but
+                // not those of a longer ID such as a_b or a/b when deleting a.
+                await foreach (var blob in containerClient.GetBlobsAsync(prefix: imageId.Trim().Replace("/", "_").Replace("\\", "_") + "_w-"))
                 {
                     var blobClient = containerClient.GetBlobClient(blob.Name);
                     _logger.Debug("Deleting cached image: " + blob.Name + "...");

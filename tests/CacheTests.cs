@@ -1,6 +1,5 @@
 using AdaptiveImages.Cache;
 using AdaptiveImages.Core;
-using Azure;
 using Azure.Storage.Blobs;
 using Microsoft.Extensions.DependencyInjection;
 using SixLabors.ImageSharp;
@@ -74,7 +73,8 @@ namespace AdaptiveImages.Azure.Tests
                 names.Add(blob.Name);
             }
             Assert.Equal(new[] { "b_w-300_h-_cl-_ct-_cr-_cb-.cache" }, names);
-            await Assert.ThrowsAsync<RequestFailedException>(() => _cache.Delete("no-container", "a"));
+            await _cache.Delete("no-container", "a");
+            Assert.False(await Container("adaptive-images-no-container").ExistsAsync());
         }
 
         [Fact]
