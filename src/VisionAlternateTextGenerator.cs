@@ -64,14 +64,14 @@ namespace AdaptiveImages.Azure
 
             try
             {
-                var image = ImageProviderFactory.Instance.Resolve(provider);
-                if (image == null)
+                var imageProvider = ImageProviderFactory.Instance.Resolve(provider);
+                if (imageProvider == null)
                 {
                     _logger.Service.LogWarning("Unable to generate alternate text as specified image provider '{ProviderName}' is not registered.", provider);
                     return null;
                 }
 
-                var asset = await image.GetAsync(imageId);
+                var asset = await imageProvider.GetAsync(imageId);
 
                 var imageSettings = new SingleImage
                 {
@@ -103,12 +103,12 @@ namespace AdaptiveImages.Azure
 
                     // The request is null when there is no current HTTP context; the start page
                     // URL then supplies scheme and host.
-                    var context = _httpContext.Service.HttpContext?.Request;
-                    if (context != null)
+                    var request = _httpContext.Service.HttpContext?.Request;
+                    if (request != null)
                     {
                         _logger.Service.LogDebug("Resolving hostname from current request context...");
-                        scheme = context.Scheme;
-                        hostName = context.Host.Value;
+                        scheme = request.Scheme;
+                        hostName = request.Host.Value;
                         _logger.Service.LogDebug("Resolved base URL from request context: {Scheme}://{Host}", scheme, hostName);
                     }
                     else
