@@ -186,8 +186,7 @@ namespace AdaptiveImages.Azure
                 _logger.Service.LogInformation("Translating image description into {Language}...", language.DisplayName);
                 var response = await _translationClient.TranslateAsync(new TextTranslationTranslateOptions(language.TwoLetterISOLanguageName, text));
 
-                var translation = response.Value[0].Translations[0].Text;
-                    return translation;
+                return response.Value[0].Translations[0].Text;
                 }
                 catch (Exception ex)
                 {
