@@ -147,7 +147,7 @@ namespace AdaptiveImages.Azure
             }
 
             string newString = "";
-            foreach (char character in str.ToCharArray())
+            foreach (char character in str)
             {
                 if (char.IsDigit(character) || char.IsLetter(character) || character == '-')
                 {
